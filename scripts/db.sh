@@ -3,7 +3,7 @@
 # its user and the schema), then runs the given command with ORM_CONNECTION set.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-if [ ! -x /usr/sbin/mariadbd ]; then
+if [ ! -x /etc/init.d/mariadb ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi
