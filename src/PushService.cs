@@ -67,7 +67,7 @@ namespace QuaraNo.Common.Push
 
             // The VAPID details travel under the "vapidDetails" key of the options dictionary,
             // which is the key the WebPush client reads them from.
-            new WebPushClient().SendNotification(sub, message, vapidAuth);
+            using (var client = new WebPushClient()) client.SendNotification(sub, message, vapidAuth);
         }
 
         public virtual void SendMessage(string endpoint, string p256dh, string auth, VapidDetails vapid, string message)
@@ -80,7 +80,7 @@ namespace QuaraNo.Common.Push
 
             // A fresh client per call; failures from the push service are not caught here and
             // reach the caller.
-            new WebPushClient().SendNotification(sub, message, vapidAuth);
+            using (var client = new WebPushClient()) client.SendNotification(sub, message, vapidAuth);
         }
     }
 }

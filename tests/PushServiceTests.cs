@@ -100,6 +100,9 @@ namespace QuaraNo.Common.Push.Tests
             Assert.NotEmpty(received.Body);
             Assert.StartsWith("WebPush ", received.Authorization);
             Assert.Contains("p256ecdsa=" + vapid.PublicKey, received.CryptoKey);
+            // The client's connection to the push service is closed once the message is sent.
+            var open = ":" + new Uri(endpoint).Port.ToString("X4") + " 01 ";
+            Assert.DoesNotContain(open, System.IO.File.ReadAllText("/proc/net/tcp") + System.IO.File.ReadAllText("/proc/net/tcp6"));
         }
 
         [Fact]
