@@ -42,17 +42,17 @@ namespace QuaraNo.Common.Push
         /// <summary>
         /// Gets the field with name endpoint
         /// </summary>
-        [EntityFieldDescription(Name = "endpoint", FieldType = typeof(System.String), Length = (ulong)Maxlength.Endpoint), EntityFieldIndex("ix_endpoint", Unique = true)]
+        [EntityFieldDescription(Name = "endpoint", FieldType = typeof(System.String), Length = Maxlength.Endpoint), EntityFieldIndex("ix_endpoint", Unique = true)]
         public static EntityField Endpoint { get; private set; }
         /// <summary>
         /// Gets the field with name p256dh
         /// </summary>
-        [EntityFieldDescription(Name = "p256dh", FieldType = typeof(System.String), Length = (ulong)Maxlength.p256dh)]
+        [EntityFieldDescription(Name = "p256dh", FieldType = typeof(System.String), Length = Maxlength.p256dh)]
         public static EntityField p256dh { get; private set; }
         /// <summary>
         /// Gets the field with name auth
         /// </summary>
-        [EntityFieldDescription(Name = "auth", FieldType = typeof(System.String), Length = (ulong)Maxlength.auth)]
+        [EntityFieldDescription(Name = "auth", FieldType = typeof(System.String), Length = Maxlength.auth)]
         public static EntityField auth { get; private set; }
         /// <summary>
         /// Gets the field with name fk_session
