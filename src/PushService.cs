@@ -57,9 +57,9 @@ namespace QuaraNo.Common.Push
             return VapidHelper.GenerateVapidKeys();
         }
 
-        public virtual void SendMessage(ChromeSubscriptionModel push, VapidDetails vapid, string message)
+        public virtual void SendMessage(ChromeSubscriptionModel subscription, VapidDetails vapid, string message)
         {
-            var sub = new PushSubscription(push.Subscription.Endpoint, push.Subscription.Keys.p256dh, push.Subscription.Keys.Auth);
+            var sub = new PushSubscription(subscription.Subscription.Endpoint, subscription.Subscription.Keys.p256dh, subscription.Subscription.Keys.Auth);
             var vapidAuth = new Dictionary<string, object>()
             {
                 { "vapidDetails", vapid }
